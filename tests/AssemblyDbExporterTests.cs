@@ -8,6 +8,10 @@ namespace Fixtures.Shapes
 	{
 		public T Value;
 
+		public class Lid
+		{
+		}
+
 		public Box(int size)
 		{
 		}
@@ -28,6 +32,10 @@ namespace Fixtures.Shapes
 		{
 			Changed(this, EventArgs.Empty);
 		}
+	}
+
+	public class TagAttribute : Attribute
+	{
 	}
 
 	public interface IShape
@@ -67,10 +75,10 @@ namespace VANetObj.Tests
 			return scope + Sep + def + Sep + type + Sep + Sep + Sep;
 		}
 
-		string[] Export(string asmPath)
+		string[] Export(string asmPath, Action<string[]> main)
 		{
 			string output = Path.Combine(mDir, "out.db");
-			AssemblyDbExporter.Main(new string[] { asmPath, output });
+			main(new string[] { asmPath, output });
 			return File.ReadAllLines(output);
 		}
 
@@ -78,7 +86,8 @@ namespace VANetObj.Tests
 		public void ExportByPathWritesTypesAndMembers()
 		{
 			string asmPath = typeof(Fixtures.Shapes.Shelf).Assembly.Location;
-			string[] lines = Export(asmPath);
+			string[] lines = Export(asmPath, AssemblyDbExporter.Main);
+			string[] secondLines = Export(asmPath, AssemblyExporter.Main);
 
 			string[] expected =
 			{
@@ -90,10 +99,12 @@ namespace VANetObj.Tests
 				Record(":Fixtures:Shapes:Box:< >", "<T>", "38"),
 				Record(":Fixtures:Shapes:Box:Box", "Void Box(Int32)", "03"),
 				Record(":Fixtures:Shapes:Box:Value", "T Value : T Value", "1a"),
+				Record(":Fixtures:Shapes:Box:Lid", "class Fixtures.Shapes.Box+Lid : System.Object", "1"),
 				Record(":Fixtures:Shapes:Shelf:Count", "Int32 Count", "24"),
 				Record(":Fixtures:Shapes:Shelf:this[]", "System.String Item [Int32]", "24"),
 				Record(":Fixtures:Shapes:Shelf:Changed", "System.EventHandler Changed : System.EventHandler Changed", "1e"),
 				Record(":Fixtures:Shapes:Shelf:Tidy", "Void Tidy()", "4003"),
+				Record(":Fixtures:Shapes:Tag", "class Fixtures.Shapes.TagAttribute", "1"),
 				Record(":Fixtures:Shapes:IShape", "interface Fixtures.Shapes.IShape :  System.object", "1f"),
 				Record(":Fixtures:Shapes:Color", "struct Fixtures.Shapes.Color", "1c"),
 				Record(":Fixtures:Shapes:Point", "struct Fixtures.Shapes.Point", "2"),
@@ -101,13 +112,18 @@ namespace VANetObj.Tests
 			foreach (string record in expected)
 			{
 				Assert.Contains(record, lines);
+				// AssemblyExporter writes the same records, but no generic parameter records.
+				if (!record.StartsWith(":Fixtures:Shapes:Box:< >"))
+				{
+					Assert.Contains(record, secondLines);
+				}
 			}
 		}
 
 		[Fact]
 		public void ExportByNameMscorlib()
 		{
-			string[] lines = Export("mscorlib");
+			string[] lines = Export("mscorlib", AssemblyDbExporter.Main);
 
 			Assert.Contains(Record(":VAIMPORT_NAME:mscorlib", "class ", "1"), lines);
 			Assert.Contains(Record(":System:Object", "class System.Object : ", "1"), lines);

@@ -4,6 +4,7 @@ using System.Threading;
 using System.Collections;
 using System.Reflection;
 using System.IO;
+using System.Text.RegularExpressions;
 
 namespace VANetObj
 {
@@ -222,11 +223,12 @@ namespace VANetObj
 				{
 					// prune stuff from the type string that messes up the scope path
 					int pos = nsn.IndexOf('`');
-					// Generic names carry a backtick and arity (e.g. "List`1"); cutting from the
-					// backtick leaves "List", so the scope path holds no backtick.
+					// Generic names carry a backtick and arity (e.g. "List`1+Enumerator"); cutting
+					// each arity and any type arguments leaves "List+Enumerator", so the scope path
+					// holds no backtick.
 					if (-1 != pos)
 					{
-						nsn = nsn.Remove(pos, nsn.Length - pos);
+						nsn = Regex.Replace(nsn, "`[0-9]+|\\[.*", "");
 					}
 
 					// A type can be reached more than once, as an interface of several types or as
@@ -276,6 +278,14 @@ namespace VANetObj
 						{
 							DBOut(dbKey, "class " + nsn + " : ", "1");
 						}
+
+						if (dbKey.EndsWith("Attribute"))
+						{
+							// 9 is the length of "Attribute", so the entry is also written without
+							// that suffix.
+							string attrKey = dbKey.Substring(0, dbKey.Length - 9);
+							DBOut(attrKey, "class " + nsn, "1");
+						}
 					}
 					else if (t.IsInterface)
 					{
@@ -287,14 +297,6 @@ namespace VANetObj
 						}
 						intfs = intfs + " System.object";
 						DBOut(dbKey, "interface " + nsn + " : " + intfs, "1f");
-
-						if (dbKey.EndsWith("Attribute"))
-						{
-							// 9 is the length of "Attribute", so the entry is also written without
-							// that suffix.
-							string attrKey = dbKey.Substring(0, dbKey.Length - 9);
-							DBOut(attrKey, "class " + nsn, "1");
-						}
 					}
 					else if (t.IsEnum)
 					{
@@ -349,9 +351,9 @@ namespace VANetObj
 								gmn2 = gmn2.Substring(gmn2.LastIndexOf(".") + 1);
 							}
 
-							// Members are told apart by their runtime reflection class name, so
-							// the strings must match the class names of the runtime in use
-							// exactly.
+							// Methods, constructors, properties and events are told apart by
+							// their runtime reflection class name, so the strings must match the
+							// class names of the runtime in use exactly.
 							string mt = m.GetType().ToString();
 							if (mt == "System.Reflection.RuntimeMethodInfo")
 							{
@@ -395,11 +397,11 @@ namespace VANetObj
 							{
 								DBOut(dbKey + mDbScopeSep + m.Name, m.ToString(), miFlag + "03");
 							}
-							else if (mt == "System.Reflection.RuntimeFieldInfo")
+							else if (m is FieldInfo)
 							{
 								DBOut(dbKey + mDbScopeSep + gmn2, m.ToString() + " : " + m.ToString(), miFlag + "1a");
 							}
-							else if (mt == "System.Reflection.RuntimeTypeInfo")
+							else if (m is Type)
 							{
 								DBOut(dbKey + mDbScopeSep + gmn2, m.ToString() + " : " + m.ToString(), miFlag + "1a");
 							}

@@ -3,6 +3,7 @@ using System.Reflection;
 using System.Collections;
 using System.Text;
 using System.IO;
+using System.Text.RegularExpressions;
 
 namespace VANetObj
 {
@@ -231,7 +232,7 @@ namespace VANetObj
                 int x = typeName.IndexOf('`');
                 if (-1 != x)
                 {
-                    typeName = typeName.Remove(x, typeName.Length - x);
+                    typeName = Regex.Replace(typeName, "`[0-9]+|\\[.*", "");
                 }
 
                 // mTypes is shared across every recursion level, so an interface implemented by
@@ -245,8 +246,8 @@ namespace VANetObj
                 mTypes.Add(type1);
 
                 // The generic arity suffix was cut above and nested-type '+' becomes a scope
-                // separator, e.g. "System.Collections.Generic.List`1" gives
-                // ":System:Collections:Generic:List".
+                // separator, e.g. "System.Collections.Generic.List`1+Enumerator" gives
+                // ":System:Collections:Generic:List:Enumerator".
                 string symScope = mDbScopeSep + typeName.Replace('.', ':').Replace('+', ':');
 
                 // lastNs only skips runs of the same namespace; repeats that are not adjacent are
@@ -269,6 +270,13 @@ namespace VANetObj
 					{
 						this.DBOut(symScope, "class " + typeName + " : ", "1");
 					}
+                    if (symScope.EndsWith("Attribute"))
+                    {
+                        // This drops the 9-character "Attribute" suffix so the shorter name also
+                        // resolves.
+                        string attrStr = symScope.Substring(0, symScope.Length - 9);
+                        this.DBOut(attrStr, "class " + typeName, "1");
+                    }
                 }
                 else if (type1.IsInterface)
                 {						
@@ -281,13 +289,6 @@ namespace VANetObj
                     // Every interface record ends with System.object as an implied base.
                     itfStr += " System.object";
                     this.DBOut(symScope, "interface " + typeName + " : " + itfStr, "1f");
-                    if (symScope.EndsWith("Attribute"))
-                    {
-                        // This drops the 9-character "Attribute" suffix so the shorter name also
-                        // resolves.
-                        string attrStr = symScope.Substring(0, symScope.Length - 9);
-                        this.DBOut(attrStr, "class " + typeName, "1");
-                    }
                 }
                 else if (type1.IsEnum)
                 {
@@ -353,8 +354,8 @@ namespace VANetObj
                         }
                         // Check the type of member and process accordingly.
                         string memberType = member.GetType().ToString();
-                        // Members are dispatched on the name of their runtime reflection class
-                        // rather than on MemberType.
+                        // Methods, constructors, properties and events are dispatched on the name
+                        // of their runtime reflection class rather than on MemberType.
                         if (memberType == "System.Reflection.RuntimeMethodInfo")
                         {
                             DBOut(symScope + mDbScopeSep + memberName1, member.ToString(), attribStr + "03");
@@ -398,11 +399,11 @@ namespace VANetObj
                         {
                             DBOut(symScope + mDbScopeSep + member.Name, member.ToString(), attribStr + "03");
                         }
-                        else if (memberType == "System.Reflection.RuntimeFieldInfo")
+                        else if (member is FieldInfo)
                         {
                             DBOut(symScope + mDbScopeSep + memberName1, member.ToString() + " : " + member.ToString(), attribStr + "1a");
                         }
-                        else if (memberType == "System.Reflection.RuntimeTypeInfo")
+                        else if (member is Type)
                         {
                             DBOut(symScope + mDbScopeSep + memberName1, member.ToString() + " : " + member.ToString(), attribStr + "1a");
                         }
