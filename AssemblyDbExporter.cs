@@ -25,8 +25,8 @@ namespace VANetObj
 			}
 			string outputFileName = args[1];
 
-			AssemblyDbExporter c = new AssemblyDbExporter();
-			c.EnumeratePath(path, outputFileName);
+			AssemblyDbExporter exporter = new AssemblyDbExporter();
+			exporter.EnumeratePath(path, outputFileName);
 		}
 
 		ArrayList mTypes = new ArrayList();
@@ -344,11 +344,11 @@ namespace VANetObj
 						foreach(MemberInfo m in mi)
 						{
 
-							string gmn2 = m.Name;
-							if (gmn2.IndexOf(".") > -1)
+							string memberName = m.Name;
+							if (memberName.IndexOf(".") > -1)
 							{
 								// remove the . of .Get for operators
-								gmn2 = gmn2.Substring(gmn2.LastIndexOf(".") + 1);
+								memberName = memberName.Substring(memberName.LastIndexOf(".") + 1);
 							}
 
 							// Methods, constructors, properties and events are told apart by
@@ -357,7 +357,7 @@ namespace VANetObj
 							string mt = m.GetType().ToString();
 							if (mt == "System.Reflection.RuntimeMethodInfo")
 							{
-								DBOut(dbKey + mDbScopeSep + gmn2, m.ToString(), miFlag + "03");
+								DBOut(dbKey + mDbScopeSep + memberName, m.ToString(), miFlag + "03");
 							}
 							else if (mt == "System.Reflection.RuntimeConstructorInfo")
 							{
@@ -375,7 +375,7 @@ namespace VANetObj
 								}
 								else
 								{
-									DBOut(dbKey + mDbScopeSep + gmn2, m.ToString(), miFlag + "03");
+									DBOut(dbKey + mDbScopeSep + memberName, m.ToString(), miFlag + "03");
 								}
 							}
 							else if (mt == "System.Reflection.RuntimePropertyInfo")
@@ -386,12 +386,12 @@ namespace VANetObj
 								}
 								else
 								{
-									DBOut(dbKey + ":" + gmn2, m.ToString(), miFlag + "24");
+									DBOut(dbKey + mDbScopeSep + memberName, m.ToString(), miFlag + "24");
 								}
 							}
 							else if (mt == "System.Reflection.RuntimeEventInfo")
 							{
-								DBOut(dbKey + mDbScopeSep + gmn2, m.ToString() + " : " + m.ToString(), miFlag + "1e");
+								DBOut(dbKey + mDbScopeSep + memberName, m.ToString() + " : " + m.ToString(), miFlag + "1e");
 							}
 							else if (m.Name == ".ctor")
 							{
@@ -399,15 +399,15 @@ namespace VANetObj
 							}
 							else if (m is FieldInfo)
 							{
-								DBOut(dbKey + mDbScopeSep + gmn2, m.ToString() + " : " + m.ToString(), miFlag + "1a");
+								DBOut(dbKey + mDbScopeSep + memberName, m.ToString() + " : " + m.ToString(), miFlag + "1a");
 							}
 							else if (m is Type)
 							{
-								DBOut(dbKey + mDbScopeSep + gmn2, m.ToString() + " : " + m.ToString(), miFlag + "1a");
+								DBOut(dbKey + mDbScopeSep + memberName, m.ToString() + " : " + m.ToString(), miFlag + "1a");
 							}
 							else
 							{
-								DBOut(dbKey + mDbScopeSep + gmn2, m.ToString() + " : " + m.ToString(), miFlag + "04");
+								DBOut(dbKey + mDbScopeSep + memberName, m.ToString() + " : " + m.ToString(), miFlag + "04");
 							}
 						}
 					}
