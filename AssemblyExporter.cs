@@ -23,8 +23,8 @@ namespace VANetObj
 				return;
 			string outputFileName = args[1];
 
-			AssemblyExporter obj = new AssemblyExporter();
-			obj.EnumeratePath(asmPath, outputFileName);		
+			AssemblyExporter exporter = new AssemblyExporter();
+			exporter.EnumeratePath(asmPath, outputFileName);		
 		}
 
         private StreamWriter mOutputFile = null;
@@ -149,8 +149,8 @@ namespace VANetObj
 
             // The simple assembly name gets its own record so the assembly can be found by name as
             // well as by path.
-            string tmpStr = ":VAIMPORT_NAME:" + asm.GetName().Name;
-            this.DBOut(tmpStr, "class ", "1");
+            string dbname = ":VAIMPORT_NAME:" + asm.GetName().Name;
+            this.DBOut(dbname, "class ", "1");
 
             Type[] types = asm.GetExportedTypes();
             this.EnumerateTypes(types, 0);
@@ -203,13 +203,13 @@ namespace VANetObj
 
             // "A.B.C" is written as ":A:B:C", and the recursion then adds "A.B" and "A"; each name
             // is written once because of the check above.
-            string tmpStr = ns.Replace('.', ':');
-            this.DBOut(mDbScopeSep + tmpStr, "namespace " + ns, "23");
-            int x = ns.LastIndexOf('.');
-            // A name that starts with a dot stops the recursion, because x is 0 there.
-            if (x > 0)
+            string nsPath = ns.Replace('.', ':');
+            this.DBOut(mDbScopeSep + nsPath, "namespace " + ns, "23");
+            int term = ns.LastIndexOf('.');
+            // A name that starts with a dot stops the recursion, because term is 0 there.
+            if (term > 0)
             {
-                AddNamespaceName(ns.Substring(0, x));
+                AddNamespaceName(ns.Substring(0, term));
             }
         }
 
@@ -224,26 +224,26 @@ namespace VANetObj
 		{
 			string lastNs = "";
 
-            foreach (Type type1 in pTypes)
+            foreach (Type type in pTypes)
             {
-                string typeName = type1.FullName;
+                string typeName = type.FullName;
                 if (typeName == null || typeName.Length == 0) continue;
 
-                int x = typeName.IndexOf('`');
-                if (-1 != x)
+                int pos = typeName.IndexOf('`');
+                if (-1 != pos)
                 {
                     typeName = Regex.Replace(typeName, "`[0-9]+|\\[.*", "");
                 }
 
                 // mTypes is shared across every recursion level, so an interface implemented by
                 // many types is written only once.
-                if (mTypes.Contains(type1))
+                if (mTypes.Contains(type))
                 {
-                    mTypes.IndexOf(type1);
+                    mTypes.IndexOf(type);
                     continue;
                 }
 
-                mTypes.Add(type1);
+                mTypes.Add(type);
 
                 // The generic arity suffix was cut above and nested-type '+' becomes a scope
                 // separator, e.g. "System.Collections.Generic.List`1+Enumerator" gives
@@ -252,19 +252,19 @@ namespace VANetObj
 
                 // lastNs only skips runs of the same namespace; repeats that are not adjacent are
                 // still filtered by the name list in AddNamespaceType.
-                if (type1.Namespace != null && type1.Namespace != lastNs)
+                if (type.Namespace != null && type.Namespace != lastNs)
                 {
-                    lastNs = type1.Namespace;
-                    AddNamespaceType(type1);
+                    lastNs = type.Namespace;
+                    AddNamespaceType(type);
                 }
 
                 // An enum or other value type fails IsClass and falls through to the branches
                 // below. A class with no base type still gets a trailing " : ".
-                if (type1.IsClass)
+                if (type.IsClass)
                 {
-                    if (type1.BaseType != null)
+                    if (type.BaseType != null)
                     {
-                        this.DBOut(symScope, "class " + typeName + " : " + type1.BaseType.FullName, "1");
+                        this.DBOut(symScope, "class " + typeName + " : " + type.BaseType.FullName, "1");
                     }
 					else 
 					{
@@ -278,10 +278,10 @@ namespace VANetObj
                         this.DBOut(attrStr, "class " + typeName, "1");
                     }
                 }
-                else if (type1.IsInterface)
+                else if (type.IsInterface)
                 {						
                     string itfStr = "";
-                    Type[] reqdInterfaces = type1.GetInterfaces();
+                    Type[] reqdInterfaces = type.GetInterfaces();
                     foreach (Type itf in reqdInterfaces)
                     {
                         itfStr += " " + itf;
@@ -290,11 +290,11 @@ namespace VANetObj
                     itfStr += " System.object";
                     this.DBOut(symScope, "interface " + typeName + " : " + itfStr, "1f");
                 }
-                else if (type1.IsEnum)
+                else if (type.IsEnum)
                 {
                     this.DBOut(symScope, "struct " + typeName, "1c");
                 }
-                else if (type1.IsAnsiClass)
+                else if (type.IsAnsiClass)
                 {
                     this.DBOut(symScope, "struct " + typeName, "2");
                 }
@@ -304,14 +304,14 @@ namespace VANetObj
                 }
 
                 // Get the interfaces for this type.
-                Type[] interfaces = type1.GetInterfaces();
+                Type[] interfaces = type.GetInterfaces();
                 if (interfaces != null && interfaces.Length > 0)
                 {
                     // And recursively process them.
                     this.EnumerateTypes(interfaces, deep + 1);
                 }
                 // Get the nested types for this type.
-                Type[] nestedTypes = type1.GetNestedTypes();
+                Type[] nestedTypes = type.GetNestedTypes();
                 if (nestedTypes != null && nestedTypes.Length > 0)
                 {
                     // And recursively process them.
@@ -332,7 +332,7 @@ namespace VANetObj
                           BindingFlags.Instance | BindingFlags.NonPublic;
                     }
 
-					MemberInfo[] members = type1.FindMembers(MemberTypes.Constructor |
+					MemberInfo[] members = type.FindMembers(MemberTypes.Constructor |
 						MemberTypes.Event |
 						MemberTypes.Field |
 						MemberTypes.Method |
@@ -344,13 +344,13 @@ namespace VANetObj
                     foreach (MemberInfo member in members)
                     {
                         // Extract out the member name.
-                        string memberName1 = member.Name;
+                        string memberName = member.Name;
 						// Explicit interface implementations have dotted names; only the part
 						// after the last dot is kept.
-						if (memberName1.IndexOf(".") >= 0)
+						if (memberName.IndexOf(".") >= 0)
 
                         {
-                            memberName1 = memberName1.Substring(memberName1.LastIndexOf(".") + 1);
+                            memberName = memberName.Substring(memberName.LastIndexOf(".") + 1);
                         }
                         // Check the type of member and process accordingly.
                         string memberType = member.GetType().ToString();
@@ -358,7 +358,7 @@ namespace VANetObj
                         // of their runtime reflection class rather than on MemberType.
                         if (memberType == "System.Reflection.RuntimeMethodInfo")
                         {
-                            DBOut(symScope + mDbScopeSep + memberName1, member.ToString(), attribStr + "03");
+                            DBOut(symScope + mDbScopeSep + memberName, member.ToString(), attribStr + "03");
                         }
                         else if (memberType == "System.Reflection.RuntimeConstructorInfo")
 						{
@@ -375,7 +375,7 @@ namespace VANetObj
 							} 
 							else 
 							{
-								DBOut(symScope + mDbScopeSep + memberName1, member.ToString(), attribStr + "03");
+								DBOut(symScope + mDbScopeSep + memberName, member.ToString(), attribStr + "03");
 							}
 						}
                         else if (memberType == "System.Reflection.RuntimePropertyInfo")
@@ -388,12 +388,12 @@ namespace VANetObj
                             }
                             else
                             {
-                                DBOut(symScope + ":" + memberName1, member.ToString(), attribStr + "24");
+                                DBOut(symScope + mDbScopeSep + memberName, member.ToString(), attribStr + "24");
                             }
                         }
                         else if (memberType == "System.Reflection.RuntimeEventInfo")
                         {
-                            DBOut(symScope + mDbScopeSep + memberName1, member.ToString() + " : " + member.ToString(), attribStr + "1e");
+                            DBOut(symScope + mDbScopeSep + memberName, member.ToString() + " : " + member.ToString(), attribStr + "1e");
                         }
                         else if (member.Name == ".ctor")
                         {
@@ -401,15 +401,15 @@ namespace VANetObj
                         }
                         else if (member is FieldInfo)
                         {
-                            DBOut(symScope + mDbScopeSep + memberName1, member.ToString() + " : " + member.ToString(), attribStr + "1a");
+                            DBOut(symScope + mDbScopeSep + memberName, member.ToString() + " : " + member.ToString(), attribStr + "1a");
                         }
                         else if (member is Type)
                         {
-                            DBOut(symScope + mDbScopeSep + memberName1, member.ToString() + " : " + member.ToString(), attribStr + "1a");
+                            DBOut(symScope + mDbScopeSep + memberName, member.ToString() + " : " + member.ToString(), attribStr + "1a");
                         }
                         else
                         {
-                            DBOut(symScope + mDbScopeSep + memberName1, member.ToString() + " : " + member.ToString(), attribStr + "04");
+                            DBOut(symScope + mDbScopeSep + memberName, member.ToString() + " : " + member.ToString(), attribStr + "04");
                         }
                     }
                 }
