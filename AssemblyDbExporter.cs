@@ -35,7 +35,7 @@ namespace VANetObj
 
 		private StreamWriter mOutputFile;
 		string mDbScopeSep = ":";
-		string mDbFieldSep = "" + (char)1;	// 0x01
+		string mDbFieldSep = "\x01";
 
 		private void EnumeratePath(string asmPath, string outputFileName)
 		{
@@ -234,8 +234,7 @@ namespace VANetObj
 					// A type can be reached more than once, as an interface of several types or as
 					// a nested type; mTypes stops it from being written twice and ends the
 					// recursion on interface cycles.
-					int current_pos = mTypes.IndexOf(t);
-					if (current_pos != -1)
+					if (mTypes.Contains(t))
 					{
 						continue;
 					}

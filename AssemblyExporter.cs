@@ -239,7 +239,6 @@ namespace VANetObj
                 // many types is written only once.
                 if (mTypes.Contains(type))
                 {
-                    mTypes.IndexOf(type);
                     continue;
                 }
 
